@@ -1,0 +1,7 @@
+namespace Models.VelmeDor
+{
+    public class AppModuleClientModel : ClientModuleLicenseModel
+    {
+        public int ClientCode { get; set; }
+    }
+}

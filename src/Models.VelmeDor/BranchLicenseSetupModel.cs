@@ -1,0 +1,6 @@
+namespace Models.VelmeDor
+{
+    public class BranchLicenseSetupModel : BranchModel
+    {
+    }
+}

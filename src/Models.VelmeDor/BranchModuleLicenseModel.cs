@@ -1,0 +1,7 @@
+namespace Models.VelmeDor
+{
+    public class BranchModuleLicenseModel : ClientModuleLicenseModel
+    {
+        public int BranchId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Models.VelmeDor
+{
+    public class ClientApiModel : ApiModel
+    {
+        public int ClientCode { get; set; }
+    }
+}

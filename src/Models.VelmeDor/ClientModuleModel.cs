@@ -1,0 +1,7 @@
+namespace Models.VelmeDor
+{
+    public class ClientModuleModel
+    {
+        public int AppModuleCode { get; set; }
+    }
+}
