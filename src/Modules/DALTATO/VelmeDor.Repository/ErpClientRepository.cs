@@ -86,7 +86,7 @@ namespace VelmeDor
 
         public int GetMaxClientCode()
         {
-            return DapperDataLayer.Query<int>(ConnectionString, "SELECT MAX(ClientCode) FROM Clients").FirstOrDefault() + 1;
+            return DapperDataLayer.Query<int>(ConnectionString, "SELECT COALESCE(MAX(ClientCode), 0) FROM Clients").FirstOrDefault() + 1;
         }
 
         public List<ClientModel> GetAllClient()
