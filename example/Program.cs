@@ -39,6 +39,7 @@ var client = new ClientModel { ClientCode = clientCode, ClientName = "Example cl
 clients.Add(client);
 clients.Edit(client);
 
+var serverName = new SqlConnectionStringBuilder(connectionString).DataSource;
 var branches = new List<BranchModel>();
 for (int i = 1; i <= 2; i++)
 {
@@ -47,7 +48,7 @@ for (int i = 1; i <= 2; i++)
     RunScript(branchDatabase, "BranchDatabase.sql");
     branchDatabase.UpdateDatabase($"INSERT INTO SecurityUser (SecurityGroupCode, UserName, IsActive) VALUES (1, 'daltato', 1), (1, 'user{i}a', 1), (2, 'user{i}b', 1), (2, 'user{i}c', 0)");
     branchDatabase.UpdateDatabase("INSERT INTO INV.Store (StoreCode, ParentId) VALUES (1, 0), (2, 1), (3, 1)");
-    var branch = new BranchModel { ClientCode = clientCode, BranchCode = i, Name = "Branch " + i, ServerName = new SqlConnectionStringBuilder(connectionString).DataSource, DatabaseName = databaseName, DCenterFolderName = databaseName, IsVisible = true, IsDefault = i == 1 };
+    var branch = new BranchModel { ClientCode = clientCode, BranchCode = i, Name = "Branch " + i, ServerName = serverName, DatabaseName = databaseName, DCenterFolderName = databaseName, IsVisible = true, IsDefault = i == 1 };
     branch.BranchId = clients.AddBranch(branch);
     branches.Add(branch);
 }

@@ -50,9 +50,10 @@ namespace Tests
         private static void RunScript(string connectionString, string fileName)
         {
             var script = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, fileName));
+            var repository = new DatabaseConfigurationRepository(connectionString);
             foreach (var batch in Regex.Split(script, @"^\s*GO\s*$", RegexOptions.Multiline))
             {
-                new DatabaseConfigurationRepository(connectionString).UpdateDatabase(batch);
+                repository.UpdateDatabase(batch);
             }
         }
     }
