@@ -84,13 +84,13 @@ namespace VelmeDor
 
         public List<AppSettingModel> GetAppSettingByBranchCode(int branchCode)
         {
-            StringBuilder query2 = new StringBuilder();
-            query2.AppendLine("SELECT AB.AppSettingId, A.KeySetting, AB.ValueSetting FROM AppSettings A");
-            query2.AppendLine("INNER JOIN AppSettingsBranches AB on A.AppSettingId=AB.AppSettingId");
-            query2.AppendLine("INNER JOIN Branches B on AB.BranchId = B.BranchId");
-            query2.AppendLine($"WHERE B.BranchId={branchCode}");
+            StringBuilder sqlQuery = new StringBuilder();
+            sqlQuery.AppendLine("SELECT AB.AppSettingId, A.KeySetting, AB.ValueSetting FROM AppSettings A");
+            sqlQuery.AppendLine("INNER JOIN AppSettingsBranches AB on A.AppSettingId=AB.AppSettingId");
+            sqlQuery.AppendLine("INNER JOIN Branches B on AB.BranchId = B.BranchId");
+            sqlQuery.AppendLine($"WHERE B.BranchId={branchCode}");
 
-            return DapperDataLayer.Query<AppSettingModel>(ConnectionString, query2.ToString());
+            return DapperDataLayer.Query<AppSettingModel>(ConnectionString, sqlQuery.ToString());
         }
 
         private BranchModel GetBranchByCode(int branchId)
