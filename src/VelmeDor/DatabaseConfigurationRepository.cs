@@ -45,7 +45,7 @@ namespace VelmeDor
 
         public List<int> GetConfigurationUpdateNumbers()
         {
-            return DapperDataLayer.Query<int>(ConnectionString, $"SELECT UpdateNumber FROM [ConfigurationUpdates]").ToList();
+            return DapperDataLayer.Query<int>(ConnectionString, "SELECT UpdateNumber FROM [ConfigurationUpdates]");
         }
 
         public void SaveConfigurationUpdate(int updateNumber,DateTime updateDate)
