@@ -1,4 +1,4 @@
--- Stand-in for a branch's own ERP database: only the tables that the licence jobs count.
+-- Stand-in for a branch's own ERP database: only the tables that the licence queries count.
 CREATE TABLE [dbo].[SecurityUser] (
     [SecurityUserCode] int IDENTITY(1,1) PRIMARY KEY,
     [SecurityGroupCode] int,
